@@ -11,6 +11,21 @@ namespace TELTATRO.CatapultHtmlImportKit
         NoImport,
         RelativeToDocument,
         ProjectResourcesFolder,
-        SpecificFolder
+        SpecificFolder,
+
+        /// <summary>
+        /// Resources keep their place relative to the document, under the resources folder.
+        /// </summary>
+        SourceResourceLocation = RelativeToDocument,
+
+        /// <summary>
+        /// Resources go to the resources folder, sorted into a subfolder by type.
+        /// </summary>
+        OneResourceFolder = ProjectResourcesFolder,
+
+        /// <summary>
+        /// Resources all go to the resources folder itself.
+        /// </summary>
+        ExcludeResources = SpecificFolder
     }
 }
