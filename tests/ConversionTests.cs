@@ -66,7 +66,7 @@ public class ConversionTests
 
 		Assert.Equal("café", project.Topic("latin.htm").SelectSingleNode("//p").InnerText);
 		Assert.Equal("naïve", project.Topic("unknown.htm").SelectSingleNode("//p").InnerText);
-		Assert.Contains("Unable to get file encoding for " + Path.Combine(project.Root, "src", "unknown.htm"), TestProject.Errors(importer));
+		Assert.Contains("Unable to get file encoding for " + project.SourcePath("unknown.htm"), TestProject.Errors(importer));
 	}
 
 	[Fact]
@@ -79,7 +79,7 @@ public class ConversionTests
 		var importer = project.Import("missing.htm", "bad.htm", "good.htm");
 
 		var errors = TestProject.Errors(importer);
-		Assert.Contains("Unable to locate file: " + Path.Combine(project.Root, "src", "missing.htm"), errors);
+		Assert.Contains("Unable to locate file: " + project.SourcePath("missing.htm"), errors);
 		Assert.Contains("Unable to convert topic, \"bad.htm\"", errors);
 		Assert.True(File.Exists(project.Target("good.htm")));
 		Assert.False(File.Exists(project.Target("bad.htm")));

@@ -44,7 +44,7 @@ public class LinkedFilesTests
 
 		var importer = project.Import("a.htm");
 
-		Assert.Contains("Unable to locate file: " + Path.Combine(project.Root, "src", "gone.htm"), TestProject.Errors(importer));
+		Assert.Contains("Unable to locate file: " + project.SourcePath("gone.htm"), TestProject.Errors(importer));
 		Assert.True(File.Exists(project.Target("a.htm")));
 	}
 }

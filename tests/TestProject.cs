@@ -27,8 +27,10 @@ internal sealed class TestProject : IDisposable
 
 	public string Source(string path, string text = "<html><body><p>text</p></body></html>")
 	{
-		return Write(Path.Combine(this.Root, "src", path), text);
+		return Write(this.SourcePath(path), text);
 	}
+
+	public string SourcePath(string path) => Path.Combine(this.Root, "src", path);
 
 	public string Target(string path, string text = null)
 	{
@@ -39,7 +41,7 @@ internal sealed class TestProject : IDisposable
 	public T Import<T>(T importer, params string[] sources) where T : HtmlImporter
 	{
 		importer.Settings = this.Settings;
-		importer.SourceUrls = new UrlList(sources.Select(s => new Url(Path.Combine(this.Root, "src", s))));
+		importer.SourceUrls = new UrlList(sources.Select(s => new Url(this.SourcePath(s))));
 		importer.ImportAsync().GetAwaiter().GetResult();
 		return importer;
 	}
