@@ -733,15 +733,15 @@ public class HtmlImporter(
 			}
 		}
 
-		// Stylesheets are rewritten again after all topics are done, because resourceToImportMap
+		// Stylesheets are rewritten again after all topics are done, because RenamedResources
 		// is only complete at this point and links written during the first copy may point at
-		// resources imported later.
+		// resources renamed later.
 		if (this.StylesheetMap.Count > 0)
 		{
 			foreach (var pair in this.StylesheetMap)
 			{
 				var s = this.PatchStylesheetLinks(pair.Key, pair.Value,
-				  resourceToImportMap);
+				  this.RenamedResources);
 
 				if (pair.Value.DoesFileExist())
 				{
@@ -1467,9 +1467,10 @@ public class HtmlImporter(
 	}
 
 	/// <summary>
-	/// Returns the part of the path after "/Content/", e.g. "a/Content/Topics/x.htm" gives
-	/// "Topics/x.htm". When "/Content/" is absent IndexOf returns -1, so start becomes 0 and the
-	/// whole path is returned unchanged.
+	/// Returns the path from "Content/" on, e.g. "a/Content/Topics/x.htm" gives
+	/// "Content/Topics/x.htm", the project-relative form that NonOverwritableFiles holds. When
+	/// "/Content/" is absent IndexOf returns -1, so start becomes 0 and the whole path is returned
+	/// unchanged.
 	/// </summary>
 	private static string GetContentRelativePath(Url url)
 	{
