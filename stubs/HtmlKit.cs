@@ -12,7 +12,10 @@ using TELTATRO.CoreKit;
 
 namespace TELTATRO.HtmlKit
 {
-	/// <summary>SkipBookmarks: each linked file once, without links within the page. SkipNone: every link as written.</summary>
+	/// <summary>
+	/// How CollectLinks reports the resource references of a page: SkipBookmarks, each file once;
+	/// SkipNone, every reference as it stands, links within the page too.
+	/// </summary>
 	public enum CollectionMethod
 	{
 		SkipBookmarks,
@@ -64,12 +67,17 @@ namespace TELTATRO.HtmlKit
 			}
 		}
 
-		/// <summary>The local links of the document, resolved against SourceUrl.</summary>
-		public UrlList CollectLinks(CollectionMethod method = CollectionMethod.SkipBookmarks)
+		/// <summary>The local files that the page's hyperlinks and resource references lead to, each once.</summary>
+		public UrlList CollectLinks() => this.CollectLinks(this.Links(true), CollectionMethod.SkipBookmarks);
+
+		/// <summary>The local resource references of the page (not its a and area hyperlinks), resolved against SourceUrl.</summary>
+		public UrlList CollectLinks(CollectionMethod method) => this.CollectLinks(this.Links(), method);
+
+		private UrlList CollectLinks(IEnumerable<(Func<string> get, Action<string> set)> links, CollectionMethod method)
 		{
 			var ret = new UrlList();
 
-			foreach (var (get, _) in this.Links())
+			foreach (var (get, _) in links)
 			{
 				var value = get();
 				var link = new Url(this.SourceUrl, value);
@@ -123,9 +131,10 @@ namespace TELTATRO.HtmlKit
 			return ret;
 		}
 
-		private IEnumerable<(Func<string> get, Action<string> set)> Links()
+		/// <summary>The link attributes of the page; those of a and area hyperlinks only when asked for.</summary>
+		private IEnumerable<(Func<string> get, Action<string> set)> Links(bool hyperlinks = false)
 		{
-			return this.document.DocumentNode.Descendants().Where(n => n.NodeType == HtmlNodeType.Element)
+			return this.document.DocumentNode.Descendants().Where(n => n.NodeType == HtmlNodeType.Element && (hyperlinks || n.Name is not "a" and not "area"))
 			  .SelectMany(n => n.Attributes).Where(a => LinkAttributes.Contains(a.Name) && a.Value.Trim().Length > 0)
 			  .Select(a => ((Func<string>)(() => HtmlEntity.DeEntitize(a.Value).Trim()), (Action<string>)(v => a.Value = v)))
 			  .ToList();

@@ -12,10 +12,12 @@ public class LinkedFilesTests
 		project.Source("sub/b.htm", "<a href=\"deep/c.htm#part\">c</a>");
 		project.Source("sub/deep/c.htm", "<a href=\"../../a.htm\">a</a>");
 		project.Settings.ImportLinkedHtmlFiles = true;
+		project.Settings.ImportResources = TELTATRO.CatapultHtmlImportKit.ImportResourcesLocation.OneResourceFolder;
 
 		var importer = project.Import("a.htm");
 
 		Assert.Equal("", TestProject.Errors(importer));
+		Assert.Empty(importer.Resources);
 		Assert.Equal(3, importer.ConvertedFilesMap.Count);
 		Assert.True(File.Exists(Path.Combine(project.Target("sub"), project.Attribute("sub/b.htm", "//a/@href").Split('#')[0])));
 		Assert.True(File.Exists(Path.Combine(project.Target("sub/deep"), project.Attribute("sub/deep/c.htm", "//a/@href"))));
