@@ -10,7 +10,7 @@ namespace TELTATRO.CatapultHtmlImportKit
 	/// </summary>
 	public class TopicConverter
 	{
-		public const string TorbeTraNamespace = "urn:TorbeTra";
+		private const string TorbeTraNamespace = "urn:TorbeTra";
 
 		private static readonly string[] HeadElements = { "title", "meta", "link", "style", "base" };
 

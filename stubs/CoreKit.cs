@@ -368,7 +368,6 @@ namespace TELTATRO.CoreKit
 		}
 
 		public void AddUniqueNoCase(StringList items) => items.ForEach(this.AddUniqueNoCase);
-		public override string ToString() => string.Join(this.separator.ToString(), this);
 
 		private void AddItem(string item)
 		{
