@@ -822,11 +822,6 @@ public class HtmlImporter(
 
 	private void GenerateFile(XmlDocument topicXml, IUrl targetTopic)
 	{
-		if (targetTopic.DoesFileExist())
-		{
-			FileSystem.Shared.DeleteFile(targetTopic);
-		}
-
 		// The XML is saved to a temporary file because the markup validator works on files. Its
 		// output is reloaded with whitespace preserved so the fixes are kept exactly, then both
 		// temporary files are removed.
@@ -844,6 +839,14 @@ public class HtmlImporter(
 		// by the markup validator.
 		var targetXmlDoc = new XmlDocument();
 		targetXmlDoc.LoadPreservingWhitespace(finalizedTopic);
+
+		// The target, which is the source topic itself when there is no TargetFolder, is only
+		// deleted once its replacement is ready.
+		if (targetTopic.DoesFileExist())
+		{
+			FileSystem.Shared.DeleteFile(targetTopic);
+		}
+
 		XmlDocumentWrapper.Save(targetXmlDoc, targetTopic);
 
 		FileSystem.Shared.DeleteFile(tempUrl);
