@@ -954,8 +954,10 @@ public class HtmlImporter(
 				else
 				{
 					// Do not add duplicates, doing so will cause
-					// un-necessary re-processing of the same file.
-					if (!ret.Contains(resource))
+					// un-necessary re-processing of the same file. Nor is a file
+					// whose links are being collected added again where it is
+					// linked back to.
+					if (!ret.Contains(resource) && !this.mFilesBeingFollowed.Contains(resource))
 					{
 						// The Tag records the referencing file. OrderResourcesForProcessing and
 						// the SourceResourceLocation placement depend on it.
@@ -975,8 +977,10 @@ public class HtmlImporter(
 							var s = new HtmlDocument();
 							s.Load(resource);
 
+							this.mFilesBeingFollowed.Add(resource);
 							ret.AppendUnique(
 							  this.CollectResources(s, resource));
+							this.mFilesBeingFollowed.Remove(resource);
 						}
 
 						ret.AddUnique(resource);
@@ -991,6 +995,7 @@ public class HtmlImporter(
 	private UrlList CollectStyleSheetResources(Url resource)
 	{
 		var resources = new UrlList();
+		this.mFilesBeingFollowed.Add(resource);
 
 		using (var manager = CssLinkManager.Create(resource))
 		{
@@ -998,6 +1003,12 @@ public class HtmlImporter(
 
 			foreach (var sref in manager.Links)
 			{
+				// A stylesheet that imports one of those being collected is not followed back.
+				if (this.mFilesBeingFollowed.Contains(sref))
+				{
+					continue;
+				}
+
 				sref.Tag = resource;
 				resources.AddUnique(sref);
 				if (sref.HasExtensionIn(FileExtensions.StyleSheet))
@@ -1008,6 +1019,7 @@ public class HtmlImporter(
 			}
 		} // using
 
+		this.mFilesBeingFollowed.Remove(resource);
 		return resources;
 	}
 
@@ -1550,5 +1562,8 @@ public class HtmlImporter(
 	protected Dictionary<Url, Url> mSourceToTargetMap = new();
 	private Dictionary<Url, Url> mConvertedResourceMap = new();
 	private UrlDictionary mProcessedResources = new();
+	// The XML files, stylesheets and linked topics whose links are being followed, so a file that
+	// links back to one of them is not followed again.
+	private UrlList mFilesBeingFollowed = new();
 	#endregion
 }

@@ -11,7 +11,7 @@ public class ResourceTests
 		var project = new TestProject();
 		project.Source("t.htm", "<html><head><link href=\"css/s.css\" rel=\"stylesheet\"></head><body><img src=\"images/a.png\"><img src=\"missing.png\"></body></html>");
 		project.Source("css/s.css", "@import \"base.css\";\nbody { background: url(../images/bg.png); }");
-		project.Source("css/base.css", "p { color: red; }");
+		project.Source("css/base.css", "@import \"s.css\";\np { color: red; }");
 		project.Source("images/a.png", "a");
 		project.Source("images/bg.png", "bg");
 		return project;
@@ -67,7 +67,8 @@ public class ResourceTests
 		using var project = new TestProject();
 		project.Source("t.htm", "<img src=\"pic.svg\"><object data=\"data/list.xml\"></object>");
 		File.WriteAllText(project.Source("pic.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\">é</svg>", Encoding.Unicode);
-		project.Source("data/list.xml", "<list><item href=\"x.png\"></item></list>");
+		project.Source("data/list.xml", "<list><item href=\"x.png\"></item><item href=\"back.xml\"></item></list>");
+		project.Source("data/back.xml", "<list><item href=\"list.xml\"></item></list>");
 		project.Source("data/x.png", "x");
 		project.Settings.ImportResources = ImportResourcesLocation.OneResourceFolder;
 
@@ -76,6 +77,7 @@ public class ResourceTests
 		Assert.Equal("<svg xmlns=\"http://www.w3.org/2000/svg\">é</svg>", File.ReadAllText(project.Target("Resources/Images/pic.svg"), Encoding.UTF8));
 		Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(project.Target("Resources/Images/pic.svg")).Take(3));
 		Assert.True(File.Exists(project.Target("Resources/Images/x.png")));
+		Assert.True(File.Exists(project.Target("Resources/back.xml")));
 		Assert.Equal("Images/x.png", project.Topic("Resources/list.xml").SelectSingleNode("//item/@href").Value);
 	}
 }
