@@ -855,9 +855,10 @@ public class HtmlImporter(
 
 	/// <summary>
 	/// Recursively follows link elements to topic files, converts each linked file into
-	/// TargetFolder at the same relative path, and records it in LinkedFiles.
+	/// TargetFolder at the same relative path, and records it in LinkedFiles. A link is resolved
+	/// against linkingUrl, the linked file it was found in, or else against sourceUrl.
 	/// </summary>
-	protected void ParseHtmlFileLinks(HtmlElementNode root, IUrl sourceUrl)
+	protected void ParseHtmlFileLinks(HtmlElementNode root, IUrl sourceUrl, IUrl linkingUrl = null)
 	{
 		foreach (var node in root.ChildNodeCollection)
 		{
@@ -875,23 +876,28 @@ public class HtmlImporter(
 						continue;
 					}
 
-					var s = new Url(sourceUrl, l);
+					var s = new Url(linkingUrl ?? sourceUrl, l);
 
 					if (s is not null && s.DoesExist())
 					{
 						var doc = new HtmlDocument();
 
-						if (doc.TryLoad(s))
+						if (doc.TryLoad(s) && this.mFilesBeingFollowed.AddUnique(s))
 						{
 							var tmpHtmlEl = (doc.DocumentElement as
 							  HtmlElementNode)
 							  .FindElementNoCase(
 							  "html", HtmlFindMethod.BreadthFirstSearch);
 							var htmlHead =
-							  tmpHtmlEl.FindElementNoCase(
+							  tmpHtmlEl?.FindElementNoCase(
 							  "head", HtmlFindMethod.BreadthFirstSearch);
 
-							this.ParseHtmlFileLinks(htmlHead, sourceUrl);
+							if (htmlHead is not null)
+							{
+								this.ParseHtmlFileLinks(htmlHead, sourceUrl, s);
+							}
+
+							this.mFilesBeingFollowed.Remove(s);
 						}
 
 						var o = (Url)s.ToReplacedPrefix(sourceUrl,
@@ -902,7 +908,7 @@ public class HtmlImporter(
 							var f = s.Clone();
 
 							var linkedDoc = new HtmlDocument();
-							linkedDoc.TryLoad(f);
+							linkedDoc.Load(f);
 
 							var conv = new TopicConverter();
 							conv.ConvertTopic(linkedDoc);
@@ -923,7 +929,7 @@ public class HtmlImporter(
 					}
 				}
 
-				this.ParseHtmlFileLinks((HtmlElementNode)node, sourceUrl);
+				this.ParseHtmlFileLinks((HtmlElementNode)node, sourceUrl, linkingUrl);
 			}
 		}
 	}

@@ -14,15 +14,16 @@ public class DerivedImporterTests
 	public void ParseHtmlFileLinksConvertsTopicsLinkedFromTheHead()
 	{
 		using var project = new TestProject();
-		var source = new Url(project.Source("a.htm", "<html><head><link href=\"sub/b.htm\"><link href=\"bad.htm\"><link href=\"s.css\"></head></html>"));
+		var source = new Url(project.Source("a.htm", "<html><head><link href=\"sub/b.htm\"><link href=\"bad.htm\"><link href=\"s.css\"><link href=\"bare.htm\"></head></html>"));
 		project.Source("sub/b.htm", "<html><head><link href=\"c.htm\"></head><body>b</body></html>");
-		project.Source("c.htm", "<html><head></head><body>c</body></html>");
+		project.Source("sub/c.htm", "<html><head><link href=\"b.htm\"></head><body>c</body></html>");
+		project.Source("bare.htm", "<p>bare</p>");
 		project.Source("bad.htm", "<html><head></head><body undeclared:attribute=\"1\"></body></html>");
 		var importer = new LinkImporter { Settings = project.Settings };
 
 		importer.Parse(source);
 
-		Assert.Equal(new[] { "c.htm", "sub/b.htm" }.Select(p => project.Target(p)), importer.LinkedFiles.Select(u => u.ToFileSystemPath()));
+		Assert.Equal(new[] { "sub/b.htm", "sub/c.htm", "bare.htm" }.Select(p => project.Target(p)), importer.LinkedFiles.Select(u => u.ToFileSystemPath()));
 		Assert.Equal("b", project.Topic("sub/b.htm").SelectSingleNode("/html/body").InnerText);
 		Assert.Contains("Failed to import linked file: \"" + project.SourcePath("bad.htm") + "\"", TestProject.Errors(importer));
 	}
