@@ -16,8 +16,8 @@ using TELTATRO.XmlKit;
 
 namespace TELTATRO.CatapultHtmlImportKit;
 
-public class HtmlImporter(
-) : ImporterBase() {
+public class HtmlImporter : ImporterBase
+{
 	public delegate ReplaceFileResult ConfirmPasteDelegate(IUrl source,
 	  IUrl target, IUrl targetProxy);
 
