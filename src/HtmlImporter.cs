@@ -23,7 +23,7 @@ public class HtmlImporter : ImporterBase
 
 	protected Dictionary<Url, Url> StylesheetMap { get; set; }
 	protected Dictionary<IUrl, IUrl> RenamedResources { get; set; }
-	
+
 	#region Public properties
 
 	public UrlList ChangedFiles {
@@ -115,11 +115,11 @@ public class HtmlImporter : ImporterBase
 			XmlDocumentWrapper.Save(targetXmlDoc, targetResource);
 		}
 		else
-         {
-            // Any other resource is copied as-is, replacing an existing target even if it is
-            // read-only.
-            FileSystem.Shared.CopyFile(resource, targetResource,
-              DeleteOldAction.True, ReadOnlyAction.True);
+		{
+			// Any other resource is copied as-is, replacing an existing target even if it is
+			// read-only.
+			FileSystem.Shared.CopyFile(resource, targetResource,
+			  DeleteOldAction.True, ReadOnlyAction.True);
 		}
 
 		return;
@@ -324,7 +324,7 @@ public class HtmlImporter : ImporterBase
 		this.SetProgress(0, topics.Count);
 		this.SetProgress(0);
 
-		var convertingTopics = 
+		var convertingTopics =
 		  /* TRANSLATION: HtmlImporter.cs: Converting files to XHTML. */
 		  StringResources.Get(33, "Converting files to XHTML:");
 
@@ -334,8 +334,8 @@ public class HtmlImporter : ImporterBase
 		this.RenamedResources = [];
 
 		Dictionary<IUrl, IUrl> resourceToImportMap = [];
-        
-        foreach (var topic in topics)
+
+		foreach (var topic in topics)
 		{
 			this.ExecContext.ThrowOnAborted();
 
@@ -780,8 +780,7 @@ public class HtmlImporter : ImporterBase
 					catch
 					{
 						FileSystem.Shared.TryWriteToDisk(s, pair.Value);
-                    }
-                    
+					}
 				}
 				else
 				{
@@ -1033,7 +1032,7 @@ public class HtmlImporter : ImporterBase
 	  UrlList resources)
 	{
 		using var manager = CssLinkManager.Create(resource);
-		
+
 		manager.Parse();
 
 		foreach (var sref in manager.Links)
@@ -1467,8 +1466,8 @@ public class HtmlImporter : ImporterBase
 			// and so on.
 			while (o.DoesFileExist()
 			  || this.NonOverwritableFiles.ContainsNoCase(contentPath))
-         {
-            o = logicalImportedFile.ToAbsolute(Settings.TargetFolder);
+			{
+				o = logicalImportedFile.ToAbsolute(Settings.TargetFolder);
 
 				var newName = rootName + number.ToString() + "." +
 				  logicalImportedFile.Extension;
