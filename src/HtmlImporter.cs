@@ -389,10 +389,10 @@ public class HtmlImporter : ImporterBase
 								// target folder "TargetFolder/a/".
 								var rel =
 								  sourceTopic.ToRelativeFile(parent);
-								var rool = new Url(this.Settings.TargetFolder,
+								var targetTopicFolder = new Url(this.Settings.TargetFolder,
 								  rel).ToFolder();
 
-								targetTopic = rool.AddFile(await this.GetTargetTopicFileNameAsync(sourceTopic));
+								targetTopic = targetTopicFolder.AddFile(await this.GetTargetTopicFileNameAsync(sourceTopic));
 
 								// Records where the root folder lands in the target. If the topic
 								// sits directly in the root, that is the relative folder.
@@ -408,15 +408,15 @@ public class HtmlImporter : ImporterBase
 									}
 									else
 									{
-										IUrl cur = rel.ToFolder();
-										IUrl lhs = rel.Clone();
+										IUrl outermostFolder = rel.ToFolder();
+										IUrl folder = rel.Clone();
 
-										while ((lhs = lhs.ToFolder()) is not null && !lhs.IsEmpty)
+										while ((folder = folder.ToFolder()) is not null && !folder.IsEmpty)
 										{
-											cur = lhs;
+											outermostFolder = folder;
 										}
 
-										mapUrl = new Url(this.Settings.TargetFolder, cur);
+										mapUrl = new Url(this.Settings.TargetFolder, outermostFolder);
 									}
 
 									this.mSourceToTargetMap.Add(parent,
@@ -425,12 +425,12 @@ public class HtmlImporter : ImporterBase
 							}
 							else
 							{
-								var tmp = sourceTopic.ToRelativeFile(parent);
+								var rel = sourceTopic.ToRelativeFile(parent);
 
-								var rel = new Url(
-								  this.Settings.TargetFolder, tmp).ToFolder();
+								var targetTopicFolder = new Url(
+								  this.Settings.TargetFolder, rel).ToFolder();
 
-								targetTopic = rel.AddFile(await this.GetTargetTopicFileNameAsync(sourceTopic));
+								targetTopic = targetTopicFolder.AddFile(await this.GetTargetTopicFileNameAsync(sourceTopic));
 							}
 						}
 
@@ -438,9 +438,7 @@ public class HtmlImporter : ImporterBase
 						// TargetFolder.
 						if (targetTopic is null)
 						{
-							var rel = this.Settings.TargetFolder;
-
-							targetTopic = rel.AddFile(await this.GetTargetTopicFileNameAsync(sourceTopic));
+							targetTopic = this.Settings.TargetFolder.AddFile(await this.GetTargetTopicFileNameAsync(sourceTopic));
 						}
 					}
 					else
@@ -604,42 +602,42 @@ public class HtmlImporter : ImporterBase
 								}
 
 								// The target location is computed in the temporary target folder.
-								// rnom is the same path under the real project folder, and it is
+								// realLoc is the same path under the real project folder, and it is
 								// used for the non-overwritable check and for the existence test
 								// while renaming.
 								IUrl newLoc = rel.ToAbsolute(loc);
-								IUrl rnom = newLoc.ToReplacedPrefix(this.Settings.TempTargetFolder, this.Settings.RealProjectFolder);
+								IUrl realLoc = newLoc.ToReplacedPrefix(this.Settings.TempTargetFolder, this.Settings.RealProjectFolder);
 
 								this.ExecContext.LogStandard(
 								  /* TRANSLATION: HtmlImportPreprocessor.cs: Importing {0}. */
 								  StringResources.Get(36, "Importing \"{0}\""),
 								  resource.ToFileSystemPath());
 
-								var logicalPath = rnom.ToRelative(this.Settings.RealProjectFolder).ToString();
+								var logicalPath = realLoc.ToRelative(this.Settings.RealProjectFolder).ToString();
 
 								if (this.NonOverwritableFiles is not null
 								  && this.NonOverwritableFiles.ContainsNoCase(logicalPath))
 								{
-									var u = newLoc.Clone();
+									var originalLoc = newLoc.Clone();
 
 									IUrl newFullTargetResourceUrl = null;
 									// A renamed resource is remembered under its original target,
 									// so a later topic referencing the same resource reuses the
 									// new name instead of generating another one.
-									if (!this.RenamedResources.TryGetValue(u,
+									if (!this.RenamedResources.TryGetValue(originalLoc,
 									  out newFullTargetResourceUrl))
 									{
-										while (rnom.DoesFileExist())
+										while (realLoc.DoesFileExist())
 										{
 											newLoc = FileSystem.Shared.GenerateUniqueUrl(newLoc,
 											  new StringList(newLoc.Name, false));
 
-											rnom = newLoc.ToReplacedPrefix(
+											realLoc = newLoc.ToReplacedPrefix(
 											  this.Settings.TempTargetFolder,
 											  this.Settings.RealProjectFolder);
 										}
 
-										this.RenamedResources.Add(u,
+										this.RenamedResources.Add(originalLoc,
 										  (Url)newLoc.Clone());
 									}
 									else
@@ -867,68 +865,66 @@ public class HtmlImporter : ImporterBase
 
 				if (el.TagName == "link")
 				{
-					var h = el.GetAttributeValueNoCase("href");
-					var l = new Url(h, UrlParseOptions.None,UriKind.RelativeOrAbsolute);
+					var href = el.GetAttributeValueNoCase("href");
+					var link = new Url(href, UrlParseOptions.None,UriKind.RelativeOrAbsolute);
 
-					if (!l.HasExtensionIn(FileExtensions.Topic))
+					if (!link.HasExtensionIn(FileExtensions.Topic))
 					{
 						continue;
 					}
 
-					var s = new Url(linkingUrl ?? sourceUrl, l);
+					var linkedUrl = new Url(linkingUrl ?? sourceUrl, link);
 
-					if (s is not null && s.DoesExist())
+					if (linkedUrl is not null && linkedUrl.DoesExist())
 					{
 						var doc = new HtmlDocument();
 
-						if (doc.TryLoad(s) && this.mFilesBeingFollowed.AddUnique(s))
+						if (doc.TryLoad(linkedUrl) && this.mFilesBeingFollowed.AddUnique(linkedUrl))
 						{
-							var tmpHtmlEl = (doc.DocumentElement as
+							var linkedHtmlEl = (doc.DocumentElement as
 							  HtmlElementNode)
 							  .FindElementNoCase(
 							  "html", HtmlFindMethod.BreadthFirstSearch);
 							var htmlHead =
-							  tmpHtmlEl?.FindElementNoCase(
+							  linkedHtmlEl?.FindElementNoCase(
 							  "head", HtmlFindMethod.BreadthFirstSearch);
 
 							if (htmlHead is not null)
 							{
-								this.ParseHtmlFileLinks(htmlHead, sourceUrl, s);
+								this.ParseHtmlFileLinks(htmlHead, sourceUrl, linkedUrl);
 							}
 
-							this.mFilesBeingFollowed.Remove(s);
+							this.mFilesBeingFollowed.Remove(linkedUrl);
 						}
 
-						var o = (Url)s.ToReplacedPrefix(sourceUrl,
+						var targetUrl = (Url)linkedUrl.ToReplacedPrefix(sourceUrl,
 						  this.Settings.TargetFolder);
 
 						try
 						{
-							var f = s.Clone();
-
 							var linkedDoc = new HtmlDocument();
-							linkedDoc.Load(f);
+							linkedDoc.Load(linkedUrl.Clone());
 
 							var conv = new TopicConverter();
 							conv.ConvertTopic(linkedDoc);
 
 							var topicXml = linkedDoc.ToXmlDocument();
 
-							this.GenerateFile(topicXml, o);
+							this.GenerateFile(topicXml, targetUrl);
 
-							this._linkedFiles.AddUnique(o);
+							this._linkedFiles.AddUnique(targetUrl);
 						}
 						catch (Exception)
 						{
 							this.ExecContext.LogException(new LogEntry(string.
 							  Format( /* TRANSLATION: HtmlImporter.cs: Failed to import linked file: "{0}". */
 							  StringResources.Get(39, "Failed to import linked file: " +
-							  "\"{0}\""), s.ToFileSystemPath())));
+							  "\"{0}\""), linkedUrl.ToFileSystemPath())));
 						}
 					}
 				}
 
-				this.ParseHtmlFileLinks((HtmlElementNode)node, sourceUrl, linkingUrl);
+				this.ParseHtmlFileLinks(el, sourceUrl, linkingUrl);
 			}
 		}
 	}
@@ -1067,9 +1063,9 @@ public class HtmlImporter : ImporterBase
 			// referenced the resource.
 			foreach (var resource in resources)
 			{
-				var pres = (IUrl)resource.Tag;
+				var parent = (IUrl)resource.Tag;
 
-				if (roots.Contains(pres))
+				if (roots.Contains(parent))
 				{
 					ret.Insert(0, resource);
 					current.Add(resource);
