@@ -121,8 +121,6 @@ public class HtmlImporter : ImporterBase
 			FileSystem.Shared.CopyFile(resource, targetResource,
 			  DeleteOldAction.True, ReadOnlyAction.True);
 		}
-
-		return;
 	}
 
 	protected virtual async Task<bool> IsTopicLinkAsync(IUrl url)
@@ -144,8 +142,6 @@ public class HtmlImporter : ImporterBase
 		{
 			await this.ProcessCurrentLinksAsync();
 		} while (this._filesToParse.Count != 0);
-
-		return;
 	}
 
 	private async Task ProcessCurrentLinksAsync()
@@ -202,8 +198,6 @@ public class HtmlImporter : ImporterBase
 				_ = this._filesToParse.AddUnique(file);
 			}
 		}
-
-		return;
 	}
 
 	protected virtual async Task<bool> LoadTopicAsync(IUrl topic,
@@ -750,30 +744,30 @@ public class HtmlImporter : ImporterBase
 				{
 					try
 					{
-						var x = s;
-						int n = x.IndexOf("/*<meta");
-						if (n == -1)
+						var patched = s;
+						int metaStart = patched.IndexOf("/*<meta");
+						if (metaStart == -1)
 						{
 							var node = new XmlNodeCreator("meta").Node;
 							XmlNodeWrapper.SetAttribute(node, "sourceDocument", pair.Key.ToFileSystemPath());
-							x = $"/*{node.OuterXml}*/" + Environment.NewLine + x;
+							patched = $"/*{node.OuterXml}*/" + Environment.NewLine + patched;
 						}
 						else
 						{
 							var close = ">*/";
-							var end = x.IndexOf(close, n);
-							if (end > n)
+							var end = patched.IndexOf(close, metaStart);
+							if (end > metaStart)
 							{
-								var originalXmlCommentString = x.Substring(n, end + close.Length - n);
-								var temp = originalXmlCommentString.Replace("/*", string.Empty).Replace("*/", string.Empty);
+								var originalXmlCommentString = patched.Substring(metaStart, end + close.Length - metaStart);
+								var metaXml = originalXmlCommentString.Replace("/*", string.Empty).Replace("*/", string.Empty);
 								var doc = new XmlDocument();
-								doc.InnerXml = temp;
+								doc.InnerXml = metaXml;
 								XmlNodeWrapper.SetAttribute(doc.DocumentElement, "sourceDocument", pair.Key.ToFileSystemPath());
 								var replacementXmlCommentString = $"/*{doc.OuterXml}*/";
-								x = x.Replace(originalXmlCommentString, replacementXmlCommentString);
+								patched = patched.Replace(originalXmlCommentString, replacementXmlCommentString);
 							}
 						}
-						FileSystem.Shared.TryWriteToDisk(x, pair.Value);
+						FileSystem.Shared.TryWriteToDisk(patched, pair.Value);
 					}
 					catch
 					{
@@ -970,17 +964,16 @@ public class HtmlImporter : ImporterBase
 							// Stylesheet imports and url() references are collected recursively,
 							// so nested images are copied too. The stylesheet itself is added
 							// after its dependencies.
-							var l = this.CollectStyleSheetResources(resource);
-							ret.AppendUnique(l);
+							ret.AppendUnique(this.CollectStyleSheetResources(resource));
 						}
 						else if (XmlDocumentWrapper.IsXmlFile(resource, true))
 						{
-							var s = new HtmlDocument();
-							s.Load(resource);
+							var xmlDoc = new HtmlDocument();
+							xmlDoc.Load(resource);
 
 							this.mFilesBeingFollowed.Add(resource);
 							ret.AppendUnique(
-							  this.CollectResources(s, resource));
+							  this.CollectResources(xmlDoc, resource));
 							this.mFilesBeingFollowed.Remove(resource);
 						}
 
@@ -1014,8 +1007,7 @@ public class HtmlImporter : ImporterBase
 				resources.AddUnique(sref);
 				if (sref.HasExtensionIn(FileExtensions.StyleSheet))
 				{
-					var l = this.CollectStyleSheetResources(sref);
-					resources.AppendUnique(l);
+					resources.AppendUnique(this.CollectStyleSheetResources(sref));
 				}
 			}
 		} // using
@@ -1409,7 +1401,7 @@ public class HtmlImporter : ImporterBase
 	}
 
 	private Dictionary<IUrl, IUrl> MakeRelativeLinks(
-	  Dictionary<IUrl, IUrl> links, IUrl rel)
+	  Dictionary<IUrl, IUrl> links, IUrl folder)
 	{
 		var ret = new Dictionary<IUrl, IUrl>();
 
@@ -1417,9 +1409,9 @@ public class HtmlImporter : ImporterBase
 		{
 			// Both sides of each rename are expressed relative to the folder of the file being
 			// rewritten, so they match the relative links that file contains.
-			var f = new Url(link.Key.ToRelative(rel));
-			var t = new Url(link.Value.ToRelative(rel));
-			ret.Add(f, t);
+			var from = new Url(link.Key.ToRelative(folder));
+			var to = new Url(link.Value.ToRelative(folder));
+			ret.Add(from, to);
 		}
 
 		return ret;
@@ -1439,7 +1431,7 @@ public class HtmlImporter : ImporterBase
 			  url.ToRelative(this.Settings.TargetFolder).ToString(),
 			  UrlParseOptions.None, UriKind.RelativeOrAbsolute);
 
-			var o = new Url(url);
+			var candidate = new Url(url);
 
 			// Only a single trailing digit is split off, so "Topic9" becomes root "Topic" and
 			// numbering starts at 10, while "Topic12" becomes root "Topic1" and numbering starts
@@ -1455,23 +1447,23 @@ public class HtmlImporter : ImporterBase
 				number++;
 			}
 
-			var contentPath = GetContentRelativePath(o);
+			var contentPath = GetContentRelativePath(candidate);
 
 			// Loops until the candidate neither exists on disk nor matches a non-overwritable
 			// content path; each pass raises the number by one, e.g. "Intro1.htm", "Intro2.htm"
 			// and so on.
-			while (o.DoesFileExist()
+			while (candidate.DoesFileExist()
 			  || this.NonOverwritableFiles.ContainsNoCase(contentPath))
 			{
-				o = logicalImportedFile.ToAbsolute(Settings.TargetFolder);
+				candidate = logicalImportedFile.ToAbsolute(this.Settings.TargetFolder);
 
 				var newName = rootName + number.ToString() + "." +
 				  logicalImportedFile.Extension;
 
-				o = new Url(o.ToFolder(), newName);
-				logicalImportedFile = o.ToRelative(Settings.TargetFolder);
+				candidate = new Url(candidate.ToFolder(), newName);
+				logicalImportedFile = candidate.ToRelative(this.Settings.TargetFolder);
 				number++;
-				contentPath = GetContentRelativePath(o);
+				contentPath = GetContentRelativePath(candidate);
 			}
 
 			ret = new Url(url);
